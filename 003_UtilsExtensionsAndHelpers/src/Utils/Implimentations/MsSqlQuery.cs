@@ -11,7 +11,7 @@ namespace UtilsExtensionsAndHelpers.Utils.Implimentations
     /// separate instance through the protected constructor, and that instance is the IRow handed to
     /// the conversion delegate, so column reads go to the reader of that call.
     /// </summary>
-    public class MsSqlQuery : IMsSqlQuery, IQuery, IDisposable, IRow
+    public class MsSqlQuery : IQuery, IDisposable, IRow
     {
         private SqlConnection _connection;
         private SqlCommand _command;

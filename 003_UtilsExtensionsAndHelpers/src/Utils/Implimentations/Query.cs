@@ -10,7 +10,7 @@ namespace UtilsExtensionsAndHelpers.Utils.Implimentations
     /// Wraps one open reader for one command, with columns looked up by name. Disposal releases the
     /// reader and command, and releases the connection only when this instance created it.
     /// </summary>
-    public class Query : IQuery, IDisposable
+    public class Query : IRow, IDisposable
     {
         private readonly Dictionary<string, int> _columns = new Dictionary<string, int>();
         private bool _closeConnection;
@@ -99,7 +99,7 @@ namespace UtilsExtensionsAndHelpers.Utils.Implimentations
             }
         }
 
-        public T ExecuteForOne<T>(string connection, string sql, IEnumerable<SqlParameter> parameters, Func<IQuery, T> conversionAction)
+        public T ExecuteForOne<T>(string connection, string sql, IEnumerable<SqlParameter> parameters, Func<IRow, T> conversionAction)
         {
             return ExecuteForOne(connection, sql, CommandType.Text, parameters, conversionAction);
         }
@@ -108,7 +108,7 @@ namespace UtilsExtensionsAndHelpers.Utils.Implimentations
         /// If several rows come back, every row is converted and only the last result is kept. With
         /// no rows, default(T) is returned and conversionAction is never called.
         /// </summary>
-        public T ExecuteForOne<T>(string connection, string sql, CommandType commandType, IEnumerable<SqlParameter> parameters, Func<IQuery, T> conversionAction)
+        public T ExecuteForOne<T>(string connection, string sql, CommandType commandType, IEnumerable<SqlParameter> parameters, Func<IRow, T> conversionAction)
         {
             T retval = default(T);
 
@@ -123,7 +123,7 @@ namespace UtilsExtensionsAndHelpers.Utils.Implimentations
             return retval;
         }
 
-        public IEnumerable<T> ExecuteForMany<T>(string connection, string sql, IEnumerable<SqlParameter> parameters, Func<IQuery, T> conversionAction)
+        public IEnumerable<T> ExecuteForMany<T>(string connection, string sql, IEnumerable<SqlParameter> parameters, Func<IRow, T> conversionAction)
         {
             return ExecuteForMany(connection, sql, CommandType.Text, parameters, conversionAction);
         }
@@ -132,7 +132,7 @@ namespace UtilsExtensionsAndHelpers.Utils.Implimentations
         /// The rows are copied into a list while the query is still open. Returning a lazy sequence
         /// instead would read from a reader that has already been disposed.
         /// </summary>
-        public IEnumerable<T> ExecuteForMany<T>(string connection, string sql, CommandType commandType, IEnumerable<SqlParameter> parameters, Func<IQuery, T> conversionAction)
+        public IEnumerable<T> ExecuteForMany<T>(string connection, string sql, CommandType commandType, IEnumerable<SqlParameter> parameters, Func<IRow, T> conversionAction)
         {
             var retval = new List<T>();
 
