@@ -115,7 +115,14 @@ namespace UtilsExtensionsAndHelpers.Utils.Implimentations {
         protected bool Exists(Type type) { return _bindings.ContainsKey(type); }
 
         public void BindFileBackedPersistable<TInterface>(string filePath, int refreshRateInMinutes) { BindFileBackedPersistable(typeof(TInterface), filePath, refreshRateInMinutes); }
+        /// <summary>
+        /// The constructor hands out the file's object, read again once the refresh rate has passed.
+        /// </summary>
         public void BindFileBackedPersistable(Type type, string filePath, int refreshRateInMinutes) {
+            dynamic fileBackedInfo = Activator.CreateInstance(typeof(FileBackedInfo<>).MakeGenericType(type));
+            fileBackedInfo.FilePath = filePath;
+            fileBackedInfo.RefreshRateInMinutes = refreshRateInMinutes;
+            Bind(type, () => fileBackedInfo.GetInstance());
         }
     }
 }
