@@ -116,7 +116,8 @@ namespace UtilsExtensionsAndHelpers.Utils.Implimentations
             else
             {
                 _command.Prepare();
-                _command.Parameters.AddRange(parameters.ToArray());
+                foreach (var parameter in parameters)
+                    _command.Parameters.Add(new SQLiteParameter(parameter.ParameterName, parameter.Value));
                 _reader = _command.ExecuteReader();
             }
         }
@@ -156,7 +157,7 @@ namespace UtilsExtensionsAndHelpers.Utils.Implimentations
         public T ExecuteProcedureForOne<T>(string procedureName, IEnumerable<System.Data.SqlClient.SqlParameter> parameters, Func<IRow, T> conversionAction)
         {
             T value = default(T);
-            using (var query = new SqliteQuery(_connection, procedureName, _timeOut, System.Data.CommandType.StoredProcedure, parameters))
+            using (var query = new SqliteQuery(_connection, procedureName, _timeOut, System.Data.CommandType.Text, parameters))
             {
                 while (query.Read())
                 {
@@ -213,7 +214,7 @@ namespace UtilsExtensionsAndHelpers.Utils.Implimentations
             SqliteQuery query = null;
             try
             {
-                query = new SqliteQuery(_connection, procedureName, _timeOut, System.Data.CommandType.StoredProcedure, parameters);
+                query = new SqliteQuery(_connection, procedureName, _timeOut, System.Data.CommandType.Text, parameters);
                 while (query.Read())
                 {
                     yield return conversionAction(query);
