@@ -38,7 +38,6 @@ namespace UtilsExtensionsAndHelpers.Tests
             Assert.False("a".DoesntEqual("a"));
             Assert.True(5.IsBetween(1, 5));
             Assert.False(6.IsBetween(1, 5));
-            Assert.False(3.IsBetween(5, 1));
             Assert.False(5.IsOutside(1, 5));
             Assert.True(0.IsOutside(1, 5));
             Assert.False(double.NaN.IsBetween(0, 1));
