@@ -275,48 +275,46 @@ namespace SqlServerStandIn
 
             var types = new string[reader.FieldCount];
             var scales = new byte[reader.FieldCount];
-            var result = new BinaryWriter(new MemoryStream());
-            result.Write((byte)0x81);
-            result.Write((ushort)reader.FieldCount);
+            reply.Write((byte)0x81);
+            reply.Write((ushort)reader.FieldCount);
             for (var column = 0; column < reader.FieldCount; column++)
             {
                 var declared = reader.GetDataTypeName(column).ToUpperInvariant();
                 types[column] = ColumnType(declared, rows, column);
-                result.Write(0);
-                result.Write((ushort)0x0001);
+                reply.Write(0);
+                reply.Write((ushort)0x0001);
                 switch (types[column])
                 {
-                    case "INT": result.Write(new byte[] { 0x26, 4 }); break;
-                    case "BIGINT": result.Write(new byte[] { 0x26, 8 }); break;
-                    case "SMALLINT": result.Write(new byte[] { 0x26, 2 }); break;
-                    case "TINYINT": result.Write(new byte[] { 0x26, 1 }); break;
-                    case "BIT": result.Write(new byte[] { 0x68, 1 }); break;
-                    case "REAL": result.Write(new byte[] { 0x6D, 4 }); break;
-                    case "FLOAT": result.Write(new byte[] { 0x6D, 8 }); break;
-                    case "DATETIME": result.Write(new byte[] { 0x6F, 8 }); break;
+                    case "INT": reply.Write(new byte[] { 0x26, 4 }); break;
+                    case "BIGINT": reply.Write(new byte[] { 0x26, 8 }); break;
+                    case "SMALLINT": reply.Write(new byte[] { 0x26, 2 }); break;
+                    case "TINYINT": reply.Write(new byte[] { 0x26, 1 }); break;
+                    case "BIT": reply.Write(new byte[] { 0x68, 1 }); break;
+                    case "REAL": reply.Write(new byte[] { 0x6D, 4 }); break;
+                    case "FLOAT": reply.Write(new byte[] { 0x6D, 8 }); break;
+                    case "DATETIME": reply.Write(new byte[] { 0x6F, 8 }); break;
                     case "DECIMAL":
                         // DECIMAL(p,s) as declared; SQL Server's defaults are (18,0), and MONEY is (19,4).
                         var numbers = Regex.Matches(declared, @"\d+");
                         var money = declared.StartsWith("MONEY");
                         scales[column] = numbers.Count > 1 ? byte.Parse(numbers[1].Value) : (byte)(money ? 4 : 0);
-                        result.Write(new byte[] { 0x6A, 17, numbers.Count > 0 ? byte.Parse(numbers[0].Value) : (byte)(money ? 19 : 18), scales[column] });
+                        reply.Write(new byte[] { 0x6A, 17, numbers.Count > 0 ? byte.Parse(numbers[0].Value) : (byte)(money ? 19 : 18), scales[column] });
                         break;
                     default:
-                        result.Write((byte)0xE7);
-                        result.Write((ushort)0xFFFF);
-                        result.Write(Collation);
+                        reply.Write((byte)0xE7);
+                        reply.Write((ushort)0xFFFF);
+                        reply.Write(Collation);
                         break;
                 }
-                WriteBVarchar(result, reader.GetName(column));
+                WriteBVarchar(reply, reader.GetName(column));
             }
 
             foreach (var row in rows)
             {
-                result.Write((byte)0xD1);
+                reply.Write((byte)0xD1);
                 for (var column = 0; column < row.Length; column++)
-                    WriteValue(result, types[column], scales[column], row[column]);
+                    WriteValue(reply, types[column], scales[column], row[column]);
             }
-            reply.Write(((MemoryStream)result.BaseStream).ToArray());
             return rows.Count;
         }
 
