@@ -65,12 +65,19 @@ namespace UtilsExtensionsAndHelpers.Tests
         }
 
         [Fact]
-        public void SerializationHelperGivesDefaultForMalformedXml()
+        public void SerializationHelperReportsMalformedXmlAndFailedSaves()
         {
             var serializationHelper = new SerializationHelper { FeedbackProvider = _feedback.Add };
             Assert.Null(serializationHelper.Deserialize<Settings>("<Settings><Name>"));
             Assert.Null(serializationHelper.DeserializeFromFile<Settings>(Path.Combine(_folder, "missing.xml")));
             Assert.Equal(2, _feedback.Count);
+
+            // A model the serializer cannot handle is reported and leaves the saved file as it was.
+            var path = Path.Combine(_folder, "settings.xml");
+            serializationHelper.SerializeToFile(new Settings { Name = "kept" }, path);
+            serializationHelper.SerializeToFile(new { Name = "lost" }, path);
+            Assert.Equal(3, _feedback.Count);
+            Assert.Equal("kept", serializationHelper.DeserializeFromFile<Settings>(path).Name);
         }
 
         [Fact]

@@ -15,9 +15,13 @@ namespace UtilsExtensionsAndHelpers.Tests
     {
         private readonly TdsServer _server = new TdsServer(0);
 
+        /// <summary>
+        /// With one pooled connection, a call that does not release its connection makes the next
+        /// call time out.
+        /// </summary>
         private string ConnectionString
         {
-            get { return "Data Source=127.0.0.1," + _server.Port + ";Encrypt=false;User ID=test;Password=test"; }
+            get { return "Data Source=127.0.0.1," + _server.Port + ";Encrypt=false;User ID=test;Password=test;Max Pool Size=1;Connect Timeout=2"; }
         }
 
         public void Dispose()
@@ -100,6 +104,12 @@ namespace UtilsExtensionsAndHelpers.Tests
 
             Assert.Equal(new[] { "first", null }, runner.ExecuteForMany(ConnectionString, "SELECT Body FROM Notes ORDER BY Id", null, row => row.GetString("Body")));
             Assert.Equal(2, runner.ExecuteForOne(ConnectionString, "SELECT COUNT(*) AS Total FROM Notes", null, row => row.GetInt32("Total")));
+
+            var bound = new Query();
+            bound.SetConstructorArgs(ConnectionString, "SELECT Body FROM Notes WHERE Id = 1");
+            Assert.True(bound.Read());
+            Assert.Equal("first", bound.GetString("Body"));
+            bound.Dispose();
 
             using (var query = new Query(ConnectionString, "SELECT Id, Body FROM Notes WHERE Id >= @from ORDER BY Id", new[] { new SqlParameter("@from", 1) }))
             {

@@ -25,6 +25,8 @@ namespace UtilsExtensionsAndHelpers.Tests
         [Fact]
         public void StatementsAndProceduresRunWithSqlParameters()
         {
+            // The WAL file is removed when the last connection to the database is released.
+            new SqliteQuery(ConnectionString).ExecuteSqlNoResult("PRAGMA journal_mode=WAL");
             new SqliteQuery(ConnectionString).ExecuteSqlNoResult("CREATE TABLE Items (Id INT, Name TEXT, Price REAL, Stock INT)");
             foreach (var id in new[] { 1, 2 })
                 new SqliteQuery(ConnectionString).ExecuteSqlNoResult("INSERT INTO Items VALUES (@id, @name, @price, @stock)",
@@ -42,6 +44,7 @@ namespace UtilsExtensionsAndHelpers.Tests
             new SqliteQuery(ConnectionString).ExecuteProcedureNoResult("UPDATE Items SET Stock = @stock WHERE Id = @id", new[] { new SqlParameter("@stock", 9), new SqlParameter("@id", 1) });
             Assert.Equal(9, new SqliteQuery(ConnectionString).ExecuteProcedureForOne("SELECT Stock FROM Items WHERE Id = @id", new[] { new SqlParameter("@id", 1) }, row => row.GetNullableInt32("Stock")));
             Assert.Equal(new[] { 2, 1 }, new SqliteQuery(ConnectionString).ExecuteProcedureForMany("SELECT Id FROM Items ORDER BY Id DESC", row => row.GetInt32("Id")).ToList());
+            Assert.False(File.Exists(Path.Combine(_folder, "test.db-wal")));
         }
 
         [Fact]

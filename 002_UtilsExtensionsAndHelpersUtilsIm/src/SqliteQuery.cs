@@ -60,7 +60,7 @@ namespace UtilsExtensionsAndHelpers.Utils.Implimentations
         /// inner query it creates.
         /// </summary>
         public SqliteQuery(string connectionString, int timeOut, bool usePersistentConnection) :
-            this(new SQLiteConnection(connectionString), timeOut, usePersistentConnection) { }
+            this(new SQLiteConnection(connectionString), timeOut, usePersistentConnection) { _connectionClosed = true; }
 
         public SqliteQuery(SQLiteConnection connection) :
             this(connection, 0) { }
@@ -90,8 +90,8 @@ namespace UtilsExtensionsAndHelpers.Utils.Implimentations
             if (_connection == null) throw new ArgumentNullException("connection");
             if (sql == null) throw new ArgumentNullException("sql");
 
-            // An exception from Open is swallowed, so a connection that is already open is reused;
-            // if it cannot run the command, ExecuteReader throws instead.
+            // An exception from Open is swallowed only when the connection is already open, so that
+            // connection is reused; any other failure to open is passed on.
             try
             {
                 _connectionClosed = false;
@@ -99,6 +99,7 @@ namespace UtilsExtensionsAndHelpers.Utils.Implimentations
             }
             catch
             {
+                if (_connection.State != System.Data.ConnectionState.Open) throw;
                 _connectionClosed = false;
             }
 

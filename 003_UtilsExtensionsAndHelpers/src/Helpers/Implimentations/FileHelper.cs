@@ -17,9 +17,9 @@ namespace UtilsExtensionsAndHelpers.Helpers.Implimentations
         /// </summary>
         public void EnsureParentDirExists(string fileName)
         {
-            var fi = new FileInfo(fileName);
             try
             {
+                var fi = new FileInfo(fileName);
                 if (!fi.Directory.Exists)
                     Directory.CreateDirectory(fi.DirectoryName);
             }

@@ -54,18 +54,20 @@ namespace UtilsExtensionsAndHelpers.Helpers.Implimentations
         }
 
         /// <summary>
-        /// The file is created before serialization, so a failure leaves an empty or partial file
-        /// behind.
+        /// The file is written only after serialization succeeds, so a failure is reported and
+        /// leaves the file as it was.
         /// </summary>
         public void SerializeToFile(object model, string fileName)
         {
             var fileHelper = new FileHelper();
             fileHelper.EnsureParentDirExists(fileName);
-            var sw = new StreamWriter(fileName);
+            var sw = new StreamWriter(new MemoryStream());
             try
             {
                 var xmlSer = new XmlSerializer(model.GetType());
                 xmlSer.Serialize(sw, model);
+                sw.Flush();
+                File.WriteAllBytes(fileName, ((MemoryStream)sw.BaseStream).ToArray());
             }
             catch (Exception ex)
             {

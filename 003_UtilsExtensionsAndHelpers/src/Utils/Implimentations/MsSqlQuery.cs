@@ -55,8 +55,11 @@ namespace UtilsExtensionsAndHelpers.Utils.Implimentations
         public MsSqlQuery(string connectionString, int timeOut)
             : this(connectionString, timeOut, false) { }
 
+        /// <summary>
+        /// The connection built here from the string belongs to this instance, so Dispose releases it.
+        /// </summary>
         public MsSqlQuery(string connectionString, int timeOut, bool usePersistentConnection)
-            : this(new SqlConnection(connectionString), timeOut, usePersistentConnection) { }
+            : this(new SqlConnection(connectionString), timeOut, usePersistentConnection) { _connectionClosed = true; }
 
 
         public MsSqlQuery(SqlConnection connection)
@@ -86,7 +89,8 @@ namespace UtilsExtensionsAndHelpers.Utils.Implimentations
             if (sql == null) throw new ArgumentNullException("sql");
 
             // Open throws when the connection is already open, as on a later call over a
-            // persistent connection; the catch lets that call go on with the open connection.
+            // persistent connection; the catch lets that call go on with the open connection and
+            // passes on any other failure to open.
             try
             {
                 _connectionClosed = false;
@@ -94,6 +98,7 @@ namespace UtilsExtensionsAndHelpers.Utils.Implimentations
             }
             catch
             {
+                if (_connection.State != ConnectionState.Open) throw;
                 _connectionClosed = false;
             }
 

@@ -55,6 +55,7 @@ namespace UtilsExtensionsAndHelpers.Utils.Implimentations
         public void SetConstructorArgs(string connectionString, string sql, CommandType commandType, IEnumerable<SqlParameter> parameters)
         {
             SetConstructorArgs(new SqlConnection(connectionString), sql, commandType, parameters);
+            CloseConnection = true;
         }
 
         public void SetConstructorArgs(SqlConnection connection, string sql)
@@ -73,8 +74,8 @@ namespace UtilsExtensionsAndHelpers.Utils.Implimentations
             if(sql == null) throw new ArgumentNullException("sql");
 
             // Set to false because a caller-supplied connection belongs to the caller. Only the
-            // string-based constructors turn ownership back on, and they do it after this call
-            // returns.
+            // string-based constructors and overloads turn ownership back on, and they do it after
+            // this call returns.
             CloseConnection = false;
 
             Connection = connection;
