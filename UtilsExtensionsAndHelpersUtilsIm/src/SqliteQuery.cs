@@ -17,7 +17,7 @@ namespace UtilsExtensionsAndHelpers.Utils.Implimentations
         /// <summary>
         /// Dispose releases the connection only when this flag is true.
         /// </summary>
-        private bool _connectionClosed;
+        private bool _closeConnection;
         private readonly int _timeOut;
         /// <summary>
         /// When false, every Execute method calls Dispose on this instance after its command
@@ -42,7 +42,7 @@ namespace UtilsExtensionsAndHelpers.Utils.Implimentations
                 _command = null;
             }
 
-            if (_connectionClosed && _connection != null)
+            if (_closeConnection && _connection != null)
             {
                 _connection.Dispose();
                 _connection = null;
@@ -60,7 +60,7 @@ namespace UtilsExtensionsAndHelpers.Utils.Implimentations
         /// inner query it creates.
         /// </summary>
         public SqliteQuery(string connectionString, int timeOut, bool usePersistentConnection) :
-            this(new SQLiteConnection(connectionString), timeOut, usePersistentConnection) { _connectionClosed = true; }
+            this(new SQLiteConnection(connectionString), timeOut, usePersistentConnection) { _closeConnection = true; }
 
         public SqliteQuery(SQLiteConnection connection) :
             this(connection, 0) { }
@@ -94,13 +94,13 @@ namespace UtilsExtensionsAndHelpers.Utils.Implimentations
             // connection is reused; any other failure to open is passed on.
             try
             {
-                _connectionClosed = false;
+                _closeConnection = false;
                 _connection.Open();
             }
             catch
             {
                 if (_connection.State != System.Data.ConnectionState.Open) throw;
-                _connectionClosed = false;
+                _closeConnection = false;
             }
 
             _command = new SQLiteCommand(sql, _connection)

@@ -16,7 +16,7 @@ namespace UtilsExtensionsAndHelpers.Utils.Implimentations
         private SqlConnection _connection;
         private SqlCommand _command;
         private SqlDataReader _reader;
-        private bool _connectionClosed;
+        private bool _closeConnection;
         private int _timeOut;
         private bool _usePersistentConnection;
         private readonly Dictionary<string, int> _columns = new Dictionary<string, int>();
@@ -36,7 +36,7 @@ namespace UtilsExtensionsAndHelpers.Utils.Implimentations
                 _command = null;
             }
 
-            if (_connectionClosed && _connection != null)
+            if (_closeConnection && _connection != null)
             {
                 _connection.Dispose();
                 _connection = null;
@@ -59,7 +59,7 @@ namespace UtilsExtensionsAndHelpers.Utils.Implimentations
         /// The connection built here from the string belongs to this instance, so Dispose releases it.
         /// </summary>
         public MsSqlQuery(string connectionString, int timeOut, bool usePersistentConnection)
-            : this(new SqlConnection(connectionString), timeOut, usePersistentConnection) { _connectionClosed = true; }
+            : this(new SqlConnection(connectionString), timeOut, usePersistentConnection) { _closeConnection = true; }
 
 
         public MsSqlQuery(SqlConnection connection)
@@ -93,13 +93,13 @@ namespace UtilsExtensionsAndHelpers.Utils.Implimentations
             // passes on any other failure to open.
             try
             {
-                _connectionClosed = false;
+                _closeConnection = false;
                 _connection.Open();
             }
             catch
             {
                 if (_connection.State != ConnectionState.Open) throw;
-                _connectionClosed = false;
+                _closeConnection = false;
             }
 
             _command = new SqlCommand(sql, _connection);
@@ -121,7 +121,7 @@ namespace UtilsExtensionsAndHelpers.Utils.Implimentations
 
 
 
-        #region IMsSqlQuery Members
+        #region IQuery Members
         public T ExecuteSqlForOne<T>(string sql, Func<IRow, T> conversionAction)
         {
             return ExecuteSqlForOne(sql, null, conversionAction);
