@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
+using System.Data.SqlClient;
 using System.Data.SQLite;
 using System.Linq;
 
@@ -81,8 +83,7 @@ namespace UtilsExtensionsAndHelpers.Utils.Implimentations
         /// the command and executes the reader. The ExecuteNoResult methods rely on this, so that
         /// command runs before Read is ever called.
         /// </summary>
-        protected SqliteQuery(SQLiteConnection connection, string sql, int timeOut, System.Data.CommandType commandType, IEnumerable<System.Data.SqlClient.SqlParameter> parameters)
-            
+        protected SqliteQuery(SQLiteConnection connection, string sql, int timeOut, CommandType commandType, IEnumerable<SqlParameter> parameters)
         {
             _connection = connection;
             _timeOut = timeOut;
@@ -99,7 +100,7 @@ namespace UtilsExtensionsAndHelpers.Utils.Implimentations
             }
             catch
             {
-                if (_connection.State != System.Data.ConnectionState.Open) throw;
+                if (_connection.State != ConnectionState.Open) throw;
                 _closeConnection = false;
             }
 
@@ -132,12 +133,12 @@ namespace UtilsExtensionsAndHelpers.Utils.Implimentations
         /// Every row is passed to conversionAction and each result replaces the last, so the final
         /// row wins. With no rows the result is default(T).
         /// </summary>
-        public T ExecuteSqlForOne<T>(string sql, IEnumerable<System.Data.SqlClient.SqlParameter> parameters, Func<IRow, T> conversionAction)
+        public T ExecuteSqlForOne<T>(string sql, IEnumerable<SqlParameter> parameters, Func<IRow, T> conversionAction)
         {
             T value = default(T);
             // The inner query shares _connection and is disposed before the outer instance may
             // release its own resources.
-            using (var query = new SqliteQuery(_connection, sql, _timeOut, System.Data.CommandType.Text, parameters))
+            using (var query = new SqliteQuery(_connection, sql, _timeOut, CommandType.Text, parameters))
             {
                 while (query.Read())
                 {
@@ -155,10 +156,10 @@ namespace UtilsExtensionsAndHelpers.Utils.Implimentations
             return ExecuteProcedureForOne(procedureName, null, conversionAction);
         }
 
-        public T ExecuteProcedureForOne<T>(string procedureName, IEnumerable<System.Data.SqlClient.SqlParameter> parameters, Func<IRow, T> conversionAction)
+        public T ExecuteProcedureForOne<T>(string procedureName, IEnumerable<SqlParameter> parameters, Func<IRow, T> conversionAction)
         {
             T value = default(T);
-            using (var query = new SqliteQuery(_connection, procedureName, _timeOut, System.Data.CommandType.Text, parameters))
+            using (var query = new SqliteQuery(_connection, procedureName, _timeOut, CommandType.Text, parameters))
             {
                 while (query.Read())
                 {
@@ -182,12 +183,12 @@ namespace UtilsExtensionsAndHelpers.Utils.Implimentations
         /// and it runs again on each new enumeration. The connection must still be usable at that
         /// point.
         /// </summary>
-        public IEnumerable<T> ExecuteSqlForMany<T>(string sql, IEnumerable<System.Data.SqlClient.SqlParameter> parameters, Func<IRow, T> conversionAction)
+        public IEnumerable<T> ExecuteSqlForMany<T>(string sql, IEnumerable<SqlParameter> parameters, Func<IRow, T> conversionAction)
         {
             SqliteQuery query = null;
             try
             {
-                query = new SqliteQuery(_connection, sql, _timeOut, System.Data.CommandType.Text, parameters);
+                query = new SqliteQuery(_connection, sql, _timeOut, CommandType.Text, parameters);
                 while (query.Read())
                 {
                     yield return conversionAction(query);
@@ -210,12 +211,12 @@ namespace UtilsExtensionsAndHelpers.Utils.Implimentations
             return ExecuteProcedureForMany(procedureName, null, conversionAction);
         }
 
-        public IEnumerable<T> ExecuteProcedureForMany<T>(string procedureName, IEnumerable<System.Data.SqlClient.SqlParameter> parameters, Func<IRow, T> conversionAction)
+        public IEnumerable<T> ExecuteProcedureForMany<T>(string procedureName, IEnumerable<SqlParameter> parameters, Func<IRow, T> conversionAction)
         {
             SqliteQuery query = null;
             try
             {
-                query = new SqliteQuery(_connection, procedureName, _timeOut, System.Data.CommandType.Text, parameters);
+                query = new SqliteQuery(_connection, procedureName, _timeOut, CommandType.Text, parameters);
                 while (query.Read())
                 {
                     yield return conversionAction(query);
@@ -236,9 +237,9 @@ namespace UtilsExtensionsAndHelpers.Utils.Implimentations
             ExecuteSqlNoResult(sql, null);
         }
 
-        public void ExecuteSqlNoResult(string sql, IEnumerable<System.Data.SqlClient.SqlParameter> parameters)
+        public void ExecuteSqlNoResult(string sql, IEnumerable<SqlParameter> parameters)
         {
-            using (var query = new SqliteQuery(_connection, sql, _timeOut, System.Data.CommandType.Text, parameters))
+            using (var query = new SqliteQuery(_connection, sql, _timeOut, CommandType.Text, parameters))
             {
                 // One Read call is enough, because the statement ran when the query was
                 // constructed.
@@ -255,9 +256,9 @@ namespace UtilsExtensionsAndHelpers.Utils.Implimentations
             ExecuteProcedureNoResult(procedureName, null);
         }
 
-        public void ExecuteProcedureNoResult(string procedureName, IEnumerable<System.Data.SqlClient.SqlParameter> parameters)
+        public void ExecuteProcedureNoResult(string procedureName, IEnumerable<SqlParameter> parameters)
         {
-            using (var query = new SqliteQuery(_connection, procedureName, _timeOut, System.Data.CommandType.Text, parameters))
+            using (var query = new SqliteQuery(_connection, procedureName, _timeOut, CommandType.Text, parameters))
             {
                 query.Read();
             }
@@ -346,40 +347,40 @@ namespace UtilsExtensionsAndHelpers.Utils.Implimentations
         /// </summary>
         public bool? GetNullableBoolean(string column)
         {
-            return _reader.IsDBNull(this[column]) ? null : new bool?(_reader.GetBoolean(this[column]));
+            return _reader.IsDBNull(this[column]) ? null : _reader.GetBoolean(this[column]);
         }
         public byte? GetNullableByte(string column)
         {
-            return _reader.IsDBNull(this[column]) ? null : new byte?(_reader.GetByte(this[column]));
+            return _reader.IsDBNull(this[column]) ? null : _reader.GetByte(this[column]);
         }
         public DateTime? GetNullableDateTime(string column)
         {
-            return _reader.IsDBNull(this[column]) ? null : new DateTime?(_reader.GetDateTime(this[column]));
+            return _reader.IsDBNull(this[column]) ? null : _reader.GetDateTime(this[column]);
         }
         public decimal? GetNullableDecimal(string column)
         {
-            return _reader.IsDBNull(this[column]) ? null : new decimal?(_reader.GetDecimal(this[column]));
+            return _reader.IsDBNull(this[column]) ? null : _reader.GetDecimal(this[column]);
         }
         public double? GetNullableDouble(string column)
         {
-            return _reader.IsDBNull(this[column]) ? null : new double?(_reader.GetDouble(this[column]));
+            return _reader.IsDBNull(this[column]) ? null : _reader.GetDouble(this[column]);
         }
         public float? GetNullableFloat(string column)
         {
-            return _reader.IsDBNull(this[column]) ? null : new float?(_reader.GetFloat(this[column]));
+            return _reader.IsDBNull(this[column]) ? null : _reader.GetFloat(this[column]);
         }
         public short? GetNullableInt16(string column)
         {
-            return _reader.IsDBNull(this[column]) ? null : new short?(_reader.GetInt16(this[column]));
+            return _reader.IsDBNull(this[column]) ? null : _reader.GetInt16(this[column]);
         }
 
         public int? GetNullableInt32(string column)
         {
-            return _reader.IsDBNull(this[column]) ? null : new int?(_reader.GetInt32(this[column]));
+            return _reader.IsDBNull(this[column]) ? null : _reader.GetInt32(this[column]);
         }
         public long? GetNullableInt64(string column)
         {
-            return _reader.IsDBNull(this[column]) ? null : new long?(_reader.GetInt64(this[column]));
+            return _reader.IsDBNull(this[column]) ? null : _reader.GetInt64(this[column]);
         }
     }
 }
