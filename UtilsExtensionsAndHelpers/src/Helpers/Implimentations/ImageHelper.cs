@@ -42,15 +42,13 @@ namespace UtilsExtensionsAndHelpers.Helpers.Implimentations
         /// </summary>
         public byte[] LocalImageUrlToBytes(string path)
         {
-            byte[] imageBytes = null;
             FileInfo fileInfo = new FileInfo(path);
             long imageFileLength = fileInfo.Length;
             using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read))
             {
                 BinaryReader br = new BinaryReader(fs);
                 // The cast to int overflows for files above 2 GB.
-                imageBytes = br.ReadBytes((int)imageFileLength);
-                return imageBytes;
+                return br.ReadBytes((int)imageFileLength);
             }
         }
     }

@@ -31,7 +31,6 @@ namespace UtilsExtensionsAndHelpers.Helpers.Implimentations
                 writer = new XmlTextWriter(memStrm, Encoding.UTF8);
                 var xmlSer = new XmlSerializer(model.GetType());
                 xmlSer.Serialize(writer, model);
-                memStrm = (MemoryStream)writer.BaseStream;
                 rv = UTF8ByteArrayToString(memStrm.ToArray());
                 // The second argument is a length, not an end index; any text before the first "<"
                 // would shift the cut.
@@ -116,11 +115,11 @@ namespace UtilsExtensionsAndHelpers.Helpers.Implimentations
             var rv = default(T);
             // OpenOrCreate creates an empty file when none exists; deserializing that fails and
             // default(T) is returned.
-            var fileInfo = new FileStream(fileName, FileMode.OpenOrCreate);
+            var fileStream = new FileStream(fileName, FileMode.OpenOrCreate);
             try
             {
                 var xmlSer = new XmlSerializer(typeof(T));
-                rv = (T)xmlSer.Deserialize(fileInfo);
+                rv = (T)xmlSer.Deserialize(fileStream);
             }
             catch (Exception ex)
             {
@@ -128,7 +127,7 @@ namespace UtilsExtensionsAndHelpers.Helpers.Implimentations
             }
             finally
             {
-                fileInfo.Dispose();
+                fileStream.Dispose();
             }
             return rv;
         }
@@ -137,8 +136,7 @@ namespace UtilsExtensionsAndHelpers.Helpers.Implimentations
         {
 
             var encoding = new UTF8Encoding();
-            var constructedString = encoding.GetString(characters);
-            return (constructedString);
+            return encoding.GetString(characters);
 
         }
 
@@ -146,8 +144,7 @@ namespace UtilsExtensionsAndHelpers.Helpers.Implimentations
         {
 
             var encoding = new UTF8Encoding();
-            var byteArray = encoding.GetBytes(pXmlString);
-            return byteArray;
+            return encoding.GetBytes(pXmlString);
 
         }
     }
