@@ -14,8 +14,8 @@ namespace UtilsExtensionsAndHelpers.Extensions
             items.ToList().ForEach(action);
         }
 
-            /// <summary>
-            /// Returns true if specified item is not in this collection.
+        /// <summary>
+        /// Returns true if specified item is not in this collection.
         /// </summary>
         public static bool DoesntContain<T>(this IEnumerable<T> items, T value)
         {

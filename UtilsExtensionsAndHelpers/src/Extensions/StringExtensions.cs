@@ -13,8 +13,8 @@ namespace UtilsExtensionsAndHelpers.Extensions
         /// </summary>
         public static bool IsNumber(this string str)
         {
-            var parsedCounter = 0.0;
-            return double.TryParse(str, out parsedCounter);
+            var parsedNumber = 0.0;
+            return double.TryParse(str, out parsedNumber);
         }
 
         public static bool DoesntContain(this string str, string content)
