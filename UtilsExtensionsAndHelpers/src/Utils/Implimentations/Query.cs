@@ -21,7 +21,7 @@ namespace UtilsExtensionsAndHelpers.Utils.Implimentations
         // No-op overload
         public Query(){}
 
-        public Query(string connectionString, string sql) : this(connectionString, sql, (IEnumerable<SqlParameter>)null){}
+        public Query(string connectionString, string sql) : this(connectionString, sql, null){}
 
         public Query(string connectionString, string sql, IEnumerable<SqlParameter> parameters) : this(connectionString, sql, CommandType.Text, parameters){}
 
@@ -33,7 +33,7 @@ namespace UtilsExtensionsAndHelpers.Utils.Implimentations
             CloseConnection = true;
         }
 
-        public Query(SqlConnection connection, string sql) : this(connection, sql, (IEnumerable<SqlParameter>)null){}
+        public Query(SqlConnection connection, string sql) : this(connection, sql, null){}
 
         public Query(SqlConnection connection, string sql, IEnumerable<SqlParameter> parameters) : this(connection, sql, CommandType.Text, parameters){}
 
@@ -44,7 +44,7 @@ namespace UtilsExtensionsAndHelpers.Utils.Implimentations
 
         public void SetConstructorArgs(string connectionString, string sql)
         {
-            SetConstructorArgs(connectionString, sql, (IEnumerable<SqlParameter>) null);
+            SetConstructorArgs(connectionString, sql, null);
         }
 
         public void SetConstructorArgs(string connectionString, string sql, IEnumerable<SqlParameter> parameters)
@@ -60,7 +60,7 @@ namespace UtilsExtensionsAndHelpers.Utils.Implimentations
 
         public void SetConstructorArgs(SqlConnection connection, string sql)
         {
-            SetConstructorArgs(connection, sql, (IEnumerable<SqlParameter>)null);
+            SetConstructorArgs(connection, sql, null);
         }
 
         public void SetConstructorArgs(SqlConnection connection, string sql, IEnumerable<SqlParameter> parameters)
